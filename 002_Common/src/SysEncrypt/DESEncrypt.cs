@@ -33,7 +33,7 @@ namespace Common.SysEncrypt
 
         public static string Decrypt(string Text)
         {
-            return Decrypt(Text, "");
+            return Decrypt(Text, "YOUR_DES_KEY");
         }
         public static string Decrypt(string Text, string sKey)
         {
