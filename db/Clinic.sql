@@ -328,18 +328,11 @@ BEGIN
     ELSE
         SET @sign = -1
     SELECT @category = wCategory, @doses = isnull(wAmount, 1) FROM tb_Western WHERE wNum = @num
-    IF @category = N'中药'
-        UPDATE tb_Inventory
-        SET iUsable = iUsable + @sign * @doses * (SELECT sum(convert(int, wReal)) FROM tb_WesternList
-                      WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
-        WHERE EXISTS (SELECT 1 FROM tb_WesternList
-                      WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
-    ELSE
-        UPDATE tb_Inventory
-        SET iUsable = iUsable + @sign * (SELECT sum(wTotal) FROM tb_WesternList
-                      WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
-        WHERE EXISTS (SELECT 1 FROM tb_WesternList
-                      WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
+    UPDATE tb_Inventory
+    SET iUsable = iUsable + @sign * (SELECT sum(CASE WHEN @category = N'中药' THEN convert(int, wReal) * @doses ELSE wTotal END)
+                  FROM tb_WesternList WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
+    WHERE EXISTS (SELECT 1 FROM tb_WesternList
+                  WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
     RETURN 1
 END
 GO
@@ -351,18 +344,11 @@ AS
 BEGIN
     DECLARE @category nvarchar(10), @doses int
     SELECT @category = wCategory, @doses = isnull(wAmount, 1) FROM tb_Western WHERE wNum = @num
-    IF @category = N'中药'
-        UPDATE tb_Inventory
-        SET iAmount = iAmount - @doses * (SELECT sum(convert(int, wReal)) FROM tb_WesternList
-                      WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
-        WHERE EXISTS (SELECT 1 FROM tb_WesternList
-                      WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
-    ELSE
-        UPDATE tb_Inventory
-        SET iAmount = iAmount - (SELECT sum(wTotal) FROM tb_WesternList
-                      WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
-        WHERE EXISTS (SELECT 1 FROM tb_WesternList
-                      WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
+    UPDATE tb_Inventory
+    SET iAmount = iAmount - (SELECT sum(CASE WHEN @category = N'中药' THEN convert(int, wReal) * @doses ELSE wTotal END)
+                  FROM tb_WesternList WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
+    WHERE EXISTS (SELECT 1 FROM tb_WesternList
+                  WHERE wNum = @num AND wType = N'药品' AND wCode = tb_Inventory.iCode AND wBatch = tb_Inventory.iBatch)
     RETURN 1
 END
 GO
