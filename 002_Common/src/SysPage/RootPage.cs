@@ -16,7 +16,10 @@ namespace Common.SysPage
 
         protected override object LoadPageStateFromPersistenceMedium( )
         {
-            string viewStateFile = ( string )( ( Pair )base.LoadPageStateFromPersistenceMedium( ) ).Second;
+            // .NET returns Pair(control state, view state), Mono Pair(view state, control state);
+            // the control state slot stays null, since only the file number is handed to the base.
+            Pair pagePair = ( Pair )base.LoadPageStateFromPersistenceMedium( );
+            string viewStateFile = ( string )( pagePair.Second ?? pagePair.First );
             if ( string.IsNullOrEmpty( viewStateFile ) || !viewStateFile.All( char.IsDigit ) )
             {
                 throw new HttpException( 400, "Invalid view state." );
