@@ -35,8 +35,8 @@ namespace Common.SysEmail
                 m.Priority = MailPriority.High;
                 m.To.Add(To);
                 SmtpClient mc = new SmtpClient();
-                mc.Host = "smtp.163.com";
-                mc.Port = 25;
+                mc.Host = ConfigHelper.GetAppSettings("SmtpHost");
+                mc.Port = Convert.ToInt32(ConfigHelper.GetAppSettings("SmtpPort"));
                 NetworkCredential nc = new NetworkCredential();
                 nc.UserName = "error.reporter@mail.example";
                 nc.Password = "YOUR_SMTP_PASSWORD";
