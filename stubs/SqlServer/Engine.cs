@@ -32,7 +32,7 @@ namespace SqlServerStandIn
         public object Value;
     }
 
-    enum Flow { Next, Break, Continue, Return }
+    enum Flow { Next, Return }
 
     public sealed class Database
     {
@@ -130,13 +130,9 @@ namespace SqlServerStandIn
                 case WhileStatement w:
                     while (Test(w.Predicate, f))
                     {
-                        var flow = Exec(w.Statement, f);
-                        if (flow == Flow.Break) break;
-                        if (flow == Flow.Return) return flow;
+                        if (Exec(w.Statement, f) == Flow.Return) return Flow.Return;
                     }
                     return Flow.Next;
-                case BreakStatement: return Flow.Break;
-                case ContinueStatement: return Flow.Continue;
                 case ReturnStatement r:
                     var rv = r.Expression == null ? null : Eval(r.Expression, f);
                     f.Value = rv;
@@ -154,24 +150,6 @@ namespace SqlServerStandIn
                     return Flow.Next;
                 case CreateProcedureStatement cp:
                     Define(new Routine { Name = cp.ProcedureReference.Name.BaseIdentifier.Value, Body = cp.StatementList.Statements }, cp.Parameters);
-                    return Flow.Next;
-                case DropTableStatement dt:
-                    foreach (var o in dt.Objects) { Run("DROP TABLE IF EXISTS \"" + o.BaseIdentifier.Value + "\"", f); Tables.Remove(o.BaseIdentifier.Value); }
-                    return Flow.Next;
-                case DropFunctionStatement or DropProcedureStatement:
-                    foreach (var o in ((DropObjectsStatement)s).Objects) Routines.Remove(o.BaseIdentifier.Value);
-                    return Flow.Next;
-                case ExecuteStatement ex when ex.ExecuteSpecification.ExecutableEntity is ExecutableProcedureReference pr:
-                    var pname = pr.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value;
-                    if (!Routines.TryGetValue(pname, out var routine))
-                        throw new SqlErrorException(2812, "Could not find stored procedure '" + pname + "'.");
-                    var sub = new Frame();
-                    var named = pr.Parameters.All(x => x.Variable != null) ? pr.Parameters.Select(x => x.Variable.Name).ToList() : null;
-                    var st = Call(routine, pr.Parameters.Select(x => Eval(x.ParameterValue, f)).ToList(), named, sub);
-                    f.Out.AddRange(sub.Out);
-                    if (ex.ExecuteSpecification.Variable != null) Assign(f, ex.ExecuteSpecification.Variable.Name, st);
-                    return Flow.Next;
-                case PredicateSetStatement or SetOnOffStatement or SetTransactionIsolationLevelStatement or SetTextSizeStatement or PrintStatement:
                     return Flow.Next;
                 default: throw new SqlErrorException(102, "The stand-in does not run " + s.GetType().Name + ".");
             }

@@ -27,10 +27,6 @@ namespace SqlServerStandIn
             F("tsql_store", a => Coerce(a[2], new TType { Kind = (SqlKind)(long)a[0], S = (byte)(long)a[1] }));
             F("datediff", a => a[1] == null || a[2] == null ? null : DateDiff((string)a[0], ToDate(a[1]), ToDate(a[2])));
             F("dateadd", a => a[1] == null || a[2] == null ? null : DateAdd((string)a[0], (int)(long)Coerce(a[1], TType.Int), ToDate(a[2])).ToString(DateFormat, Inv));
-            F("datepart", a => a[1] == null ? null : DatePart((string)a[0], ToDate(a[1])));
-            F("year", a => a[0] == null ? null : (long)ToDate(a[0]).Year);
-            F("month", a => a[0] == null ? null : (long)ToDate(a[0]).Month);
-            F("day", a => a[0] == null ? null : (long)ToDate(a[0]).Day);
             F("len", a => a[0] == null ? null : (long)Str(a[0]).TrimEnd(' ').Length);
             F("charindex", a =>
             {
@@ -39,12 +35,9 @@ namespace SqlServerStandIn
                 string s = Str(a[1]);
                 return start > s.Length ? 0L : s.IndexOf(Str(a[0]), start, StringComparison.OrdinalIgnoreCase) + 1L;
             });
-            F("tsql_left", a => a[0] == null ? null : Str(a[0]).Substring(0, (int)Math.Clamp((long)Coerce(a[1], TType.Int), 0, Str(a[0]).Length)));
-            F("tsql_right", a => a[0] == null ? null : Str(a[0]).Substring(Str(a[0]).Length - (int)Math.Clamp((long)Coerce(a[1], TType.Int), 0, Str(a[0]).Length)));
             F("tsql_add", a => Add(a[0], a[1]));
             F("tsql_convert", ConvertTo);
-            c.CreateCollation("Chinese_PRC_CI_AS", (x, y) => Collate(x, y, true));
-            c.CreateCollation("Chinese_PRC_CS_AS", (x, y) => Collate(x, y, false));
+            c.CreateCollation("Chinese_PRC_CI_AS", Collate);
         }
 
         /// <summary>The error that a function raised inside SQLite (which keeps only its message).</summary>
@@ -57,20 +50,20 @@ namespace SqlServerStandIn
                 catch (SqlErrorException e) { Raised ??= e; throw; }
             }, det);
 
-        /// <summary>Compares as the Chinese_PRC collations do: by GB2312/GBK bytes (level-1 characters in pinyin order).</summary>
-        static int Collate(string x, string y, bool ci)
+        /// <summary>Compares as Chinese_PRC_CI_AS does: by GB2312/GBK bytes (level-1 characters in pinyin order),
+        /// ASCII letters case-insensitive.</summary>
+        static int Collate(string x, string y)
         {
             byte[] a = Gbk.GetBytes(x.TrimEnd(' ')), b = Gbk.GetBytes(y.TrimEnd(' '));
             for (int i = 0; i < Math.Min(a.Length, b.Length); i++)
             {
                 int p = a[i], q = b[i];
-                if (ci && p is >= 'a' and <= 'z') p -= 32;
-                if (ci && q is >= 'a' and <= 'z') q -= 32;
+                if (p is >= 'a' and <= 'z') p -= 32;
+                if (q is >= 'a' and <= 'z') q -= 32;
                 if (p != q) return p - q;
             }
             return a.Length != b.Length ? a.Length - b.Length
-                : ci ? string.Compare(x.TrimEnd(' ').ToUpperInvariant(), y.TrimEnd(' ').ToUpperInvariant(), StringComparison.Ordinal)
-                : string.CompareOrdinal(x.TrimEnd(' '), y.TrimEnd(' '));
+                : string.Compare(x.TrimEnd(' ').ToUpperInvariant(), y.TrimEnd(' ').ToUpperInvariant(), StringComparison.Ordinal);
         }
 
         // ---- dates ----
@@ -93,49 +86,28 @@ namespace SqlServerStandIn
 
         static object Date(object v) => v == null || v is DBNull ? null : ToDate(v).ToString(DateFormat, Inv);
 
+        // the date parts that the project's SQL uses: yy, mm, dd
         static string Unit(string u) => u.ToLowerInvariant() switch
         {
-            "yy" or "yyyy" or "year" => "yy", "qq" or "q" or "quarter" => "qq", "mm" or "m" or "month" => "mm",
-            "dd" or "d" or "day" or "dy" or "y" or "dayofyear" => "dd", "wk" or "ww" or "week" => "wk", "hh" or "hour" => "hh",
-            "mi" or "n" or "minute" => "mi", "ss" or "s" or "second" => "ss", "ms" or "millisecond" => "ms",
+            "yy" or "yyyy" or "year" => "yy", "mm" or "m" or "month" => "mm", "dd" or "d" or "day" => "dd",
             _ => throw new SqlErrorException(155, "'" + u + "' is not a recognized datepart option.")
         };
 
         static long DateDiff(string unit, DateTime a, DateTime b) => Unit(unit) switch
         {
             "yy" => b.Year - a.Year,
-            "qq" => (b.Year - a.Year) * 4 + (b.Month - 1) / 3 - (a.Month - 1) / 3,
             "mm" => (b.Year - a.Year) * 12 + b.Month - a.Month,
-            "dd" => (long)(b.Date - a.Date).TotalDays,
-            "wk" => (long)(b.Date.AddDays(-(int)b.DayOfWeek) - a.Date.AddDays(-(int)a.DayOfWeek)).TotalDays / 7,
-            "hh" => b.Ticks / TimeSpan.TicksPerHour - a.Ticks / TimeSpan.TicksPerHour,
-            "mi" => b.Ticks / TimeSpan.TicksPerMinute - a.Ticks / TimeSpan.TicksPerMinute,
-            "ss" => b.Ticks / TimeSpan.TicksPerSecond - a.Ticks / TimeSpan.TicksPerSecond,
-            _ => b.Ticks / TimeSpan.TicksPerMillisecond - a.Ticks / TimeSpan.TicksPerMillisecond
+            _ => (long)(b.Date - a.Date).TotalDays
         };
 
         static DateTime DateAdd(string unit, int n, DateTime d) => Unit(unit) switch
         {
-            "yy" => d.AddYears(n), "qq" => d.AddMonths(3 * n), "mm" => d.AddMonths(n), "dd" => d.AddDays(n), "wk" => d.AddDays(7 * n),
-            "hh" => d.AddHours(n), "mi" => d.AddMinutes(n), "ss" => d.AddSeconds(n), _ => d.AddMilliseconds(n)
-        };
-
-        static long DatePart(string unit, DateTime d) => Unit(unit) switch
-        {
-            "yy" => d.Year, "qq" => (d.Month - 1) / 3 + 1, "mm" => d.Month, "dd" => d.Day, "wk" => (d.DayOfYear + (int)new DateTime(d.Year, 1, 1).DayOfWeek - 1) / 7 + 1,
-            "hh" => d.Hour, "mi" => d.Minute, "ss" => d.Second, _ => d.Millisecond
+            "yy" => d.AddYears(n), "mm" => d.AddMonths(n), _ => d.AddDays(n)
         };
 
         static string DateStyle(DateTime d, long style) => style switch
         {
             120 or 20 => d.ToString("yyyy-MM-dd HH:mm:ss", Inv),
-            121 or 21 or 126 => d.ToString(DateFormat, Inv),
-            23 => d.ToString("yyyy-MM-dd", Inv),
-            112 => d.ToString("yyyyMMdd", Inv),
-            111 => d.ToString("yyyy/MM/dd", Inv),
-            102 => d.ToString("yyyy.MM.dd", Inv),
-            101 => d.ToString("MM/dd/yyyy", Inv),
-            108 or 8 => d.ToString("HH:mm:ss", Inv),
             _ => d.ToString("MMM", Inv) + " " + d.Day.ToString().PadLeft(2) + " " + d.Year + " " + d.ToString("h:mm", Inv).PadLeft(5) + d.ToString("tt", Inv)
         };
 

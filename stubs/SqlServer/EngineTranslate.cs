@@ -139,7 +139,7 @@ namespace SqlServerStandIn
         bool Special(TSqlFragment f) => f switch
         {
             StringLiteral => dateTexts.Contains(f),
-            FunctionCall or ConvertCall or CastCall or LeftFunctionCall or RightFunctionCall or SelectSetVariable => true,
+            FunctionCall or ConvertCall or CastCall or SelectSetVariable => true,
             QuerySpecification q => q.TopRowFilter != null,
             BinaryExpression b => b.BinaryExpressionType == BinaryExpressionType.Add,
             AssignmentSetClause a => a.AssignmentKind != AssignmentKind.Equals,
@@ -233,7 +233,7 @@ namespace SqlServerStandIn
                     {
                         string name = fc.FunctionName.Value, low = name.ToLowerInvariant();
                         var ps = fc.Parameters.ToList();
-                        string args = low is "datediff" or "dateadd" or "datepart" && ps.Count > 0
+                        string args = low is "datediff" or "dateadd" && ps.Count > 0
                             ? "'" + Text(ps[0]).ToLowerInvariant() + "'" + string.Concat(ps.Skip(1).Select(p => ", " + Emit(p)))
                             : ps.Count == 1 && ps[0] is ColumnReferenceExpression { ColumnType: ColumnType.Wildcard } ? "*" : Args(ps);
                         name = low switch { "isnull" => "ifnull", "substring" => "substr", _ => name };
@@ -242,8 +242,6 @@ namespace SqlServerStandIn
                     }
                 case ConvertCall cc: return Convert(cc.DataType, cc.Parameter, cc.Style);
                 case CastCall ca: return Convert(ca.DataType, ca.Parameter, null);
-                case LeftFunctionCall lf: return "tsql_left(" + Args(lf.Parameters) + ")";
-                case RightFunctionCall rf: return "tsql_right(" + Args(rf.Parameters) + ")";
                 case SelectSetVariable sv: return Emit(sv.Expression);
                 case StringLiteral: return "tsql_date(" + Range(f.FirstTokenIndex, f.LastTokenIndex, d) + ")";
                 case QuerySpecification q:
@@ -290,7 +288,6 @@ namespace SqlServerStandIn
                 case StringLiteral: return TType.Text;
                 case ConvertCall cc: return TType.From(cc.DataType);
                 case CastCall ca: return TType.From(ca.DataType);
-                case LeftFunctionCall or RightFunctionCall: return TType.Text;
                 case ParenthesisExpression p: return TypeOf(p.Expression);
                 case UnaryExpression u: return TypeOf(u.Expression);
                 case ScalarSubquery sq:
@@ -298,8 +295,6 @@ namespace SqlServerStandIn
                     while (q is QueryParenthesisExpression qp) q = qp.QueryExpression;
                     return q is QuerySpecification qs && qs.SelectElements.FirstOrDefault() is SelectScalarExpression se ? TypeOf(se.Expression) : null;
                 case SearchedCaseExpression sc: return sc.WhenClauses.Select(w => TypeOf(w.ThenExpression)).FirstOrDefault(t => t != null) ?? TypeOf(sc.ElseExpression);
-                case SimpleCaseExpression sc: return sc.WhenClauses.Select(w => TypeOf(w.ThenExpression)).FirstOrDefault(t => t != null) ?? TypeOf(sc.ElseExpression);
-                case CoalesceExpression co: return co.Expressions.Select(TypeOf).FirstOrDefault(t => t != null);
                 case BinaryExpression b:
                     TType x = TypeOf(b.FirstExpression), y = TypeOf(b.SecondExpression);
                     if (x == null || y == null) return null;
@@ -323,12 +318,11 @@ namespace SqlServerStandIn
                         case "sum":
                             var st = TypeOf(a0);
                             return st?.Kind == SqlKind.Decimal ? TType.Dec(38, st.S) : st?.Kind == SqlKind.Bit ? TType.Int : st;
-                        case "max": case "min": case "round": case "abs": return TypeOf(a0);
-                        case "count": case "datediff": case "len": case "charindex": case "year": case "month": case "day":
-                        case "unicode": case "datepart": return TType.Int;
-                        case "count_big": case "row_number": case "rank": case "dense_rank": return TType.BigInt;
+                        case "max": case "min": case "round": return TypeOf(a0);
+                        case "count": case "datediff": case "len": case "charindex": case "unicode": return TType.Int;
+                        case "row_number": return TType.BigInt;
                         case "getdate": case "dateadd": return TType.Date;
-                        case "upper": case "lower": case "substring": case "replace": case "ltrim": case "rtrim": return TType.Text;
+                        case "upper": case "substring": return TType.Text;
                     }
                     return null;
                 default: return null;
@@ -360,23 +354,11 @@ namespace SqlServerStandIn
                         case UniqueConstraintDefinition u when c.IdentityOptions == null:
                             sb.Append(u.IsPrimaryKey && !hasIdentity ? " PRIMARY KEY" : u.IsPrimaryKey ? " NOT NULL UNIQUE" : " UNIQUE"); break;
                         case ForeignKeyConstraintDefinition fk: sb.Append(References(fk)); break;
-                        case CheckConstraintDefinition ck: sb.Append(" CHECK (" + Emit(ck.CheckCondition) + ")"); break;
                     }
                 if (c.DefaultConstraint != null) sb.Append(" DEFAULT (" + Emit(c.DefaultConstraint.Expression) + ")");
                 if (t.Kind == SqlKind.NVarChar) sb.Append(" COLLATE " + (c.Collation?.Value ?? "Chinese_PRC_CI_AS"));
                 lines.Add(sb.ToString());
             }
-            foreach (var k in defs.TableConstraints)
-                switch (k)
-                {
-                    case UniqueConstraintDefinition u:
-                        lines.Add((u.IsPrimaryKey && !hasIdentity ? "PRIMARY KEY (" : "UNIQUE (")
-                            + string.Join(", ", u.Columns.Select(x => Q(x.Column.MultiPartIdentifier.Identifiers[^1].Value))) + ")");
-                        break;
-                    case ForeignKeyConstraintDefinition fk:
-                        lines.Add("FOREIGN KEY (" + string.Join(", ", fk.Columns.Select(x => Q(x.Value))) + ")" + References(fk)); break;
-                    case CheckConstraintDefinition ck: lines.Add("CHECK (" + Emit(ck.CheckCondition) + ")"); break;
-                }
             db.Run("CREATE TABLE " + Q(table) + " (\n  " + string.Join(",\n  ", lines) + "\n)", frame, vars);
             db.Tables[table] = cols;
             // what is written into a number or datetime column is stored converted, as SQL Server stores it
@@ -391,8 +373,7 @@ namespace SqlServerStandIn
         static string References(ForeignKeyConstraintDefinition fk) =>
             " REFERENCES " + Q(fk.ReferenceTableName.BaseIdentifier.Value)
             + (fk.ReferencedTableColumns.Count > 0 ? "(" + string.Join(", ", fk.ReferencedTableColumns.Select(x => Q(x.Value))) + ")" : "")
-            + (fk.DeleteAction == DeleteUpdateAction.Cascade ? " ON DELETE CASCADE" : "")
-            + (fk.UpdateAction == DeleteUpdateAction.Cascade ? " ON UPDATE CASCADE" : "");
+            + (fk.DeleteAction == DeleteUpdateAction.Cascade ? " ON DELETE CASCADE" : "");
 
         static string Q(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
     }
