@@ -67,6 +67,7 @@ namespace Tests
             Assert.Null(CommonHelper.ConTo<string>(null));
             Assert.Throws<Exception>(() => CommonHelper.ConTo<double>(1));
             Assert.Equal(5, CommonHelper.ObjectToInt(null, 5));
+            Assert.Equal(5, CommonHelper.ObjectToInt(DBNull.Value, 5));
             Assert.Equal(7, CommonHelper.ObjectToInt("7", 5));
         }
     }

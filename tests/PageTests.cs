@@ -138,6 +138,7 @@ namespace Tests
             string timeout = "<script>alert('登陆超时或您没有登陆！');top.location.href='../../Login.aspx';</script>";
             Assert.Equal(timeout, Get("Root.aspx?v=1"));
             Assert.Equal(timeout, Get("Root.aspx?action=num&v=1"));
+            Assert.Equal(timeout, Get("Root.aspx?v=Login.aspx"));
             Assert.StartsWith("loaded:1;<form", Get("Root.aspx?v=1", SignedIn()));
         }
 
@@ -149,7 +150,7 @@ namespace Tests
             Mailed("load failed\n  at ASP.root_aspx.LoadPage ()");
             Assert.Equal("loaded:hi;", Get("Root.aspx?action=mail&v=hi", jar));
             Mailed("hi\n");
-            Assert.StartsWith("loaded:;System.ArgumentException: no action x\n  at ASP.root_aspx.ActionControl", Get("Root.aspx?action=x", jar));
+            Assert.Equal("loaded:;操作失败！", Get("Root.aspx?action=x", jar));
             Mailed("no action x\n  at ASP.root_aspx.ActionControl");
             Assert.EndsWith(";,2,2.05,20,2,100.1", Get("Root.aspx?action=num&v=2.000,2.0500,20,2.0000,100.10", jar));
             Assert.Equal("1;2;2", string.Join(";", "abb".Select(v => Get("Root.aspx?action=app&v=" + v, jar).Split(';')[1])));

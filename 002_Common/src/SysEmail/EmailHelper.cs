@@ -37,9 +37,10 @@ namespace Common.SysEmail
                 SmtpClient mc = new SmtpClient();
                 mc.Host = ConfigHelper.GetAppSettings("SmtpHost");
                 mc.Port = Convert.ToInt32(ConfigHelper.GetAppSettings("SmtpPort"));
+                mc.EnableSsl = ConfigHelper.GetAppSettings("SmtpEnableSsl") != "false";
                 NetworkCredential nc = new NetworkCredential();
                 nc.UserName = "error.reporter@mail.example";
-                nc.Password = "YOUR_SMTP_PASSWORD";
+                nc.Password = ConfigHelper.GetAppSettings("SmtpPassword");
                 mc.Credentials = nc;
                 mc.Send(m);
             }

@@ -180,7 +180,7 @@ namespace Common.SysPage
         /// <returns></returns>
         public static int ObjectToInt(object obj, int defaultValue)
         {
-            return obj == null ? defaultValue : Convert.ToInt32(obj);
+            return obj == null || obj == DBNull.Value ? defaultValue : Convert.ToInt32(obj);
         }
 
 

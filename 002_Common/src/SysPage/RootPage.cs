@@ -54,8 +54,8 @@ namespace Common.SysPage
         /// </summary>
         public virtual void ValidateSession()
         {
-            string urlStr = Request.Url.ToString( );
-            if ( !urlStr.Contains( "Login.aspx" ) && !SessionHelper.IsExit( ) )
+            string urlStr = Request.FilePath;
+            if ( !urlStr.EndsWith( "Login.aspx" ) && !SessionHelper.IsExit( ) )
             {
                 Response.Write( "<script>alert('登陆超时或您没有登陆！');top.location.href='../../Login.aspx';</script>" );
                 Response.End( );
@@ -111,7 +111,7 @@ namespace Common.SysPage
                 catch ( Exception ex )
                 {
                     EmailHelper.SendMail( ex );
-                    result = ex.ToString() + "\n" + ex.StackTrace.ToString();
+                    result = "操作失败！";
                 }
                 HttpContext.Current.Response.Write( result );
                 HttpContext.Current.Response.End( );

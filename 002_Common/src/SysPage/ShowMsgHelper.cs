@@ -8,7 +8,7 @@ namespace Common.SysPage
 
         public static void Alert_Success(Control updatePanel, string message)
         {
-            string jsstr = string.Format("top.showTipsMsg('{0}',0,2500,1);", message);
+            string jsstr = string.Format("top.showTipsMsg('{0}',0,2500,1);", HttpUtility.JavaScriptStringEncode(message));
             ScriptManager.RegisterClientScriptBlock(updatePanel, typeof(UpdatePanel), "msgbox", jsstr, true);
         }
 
@@ -18,17 +18,17 @@ namespace Common.SysPage
         /// <param name="message">消息内容</param>
         public static void Alert_Success(string message)
         {
-            ExecuteScript(string.Format("top.showTipsMsg('{0}',0,2500,1);", message));
+            ExecuteScript(string.Format("top.showTipsMsg('{0}',0,2500,1);", HttpUtility.JavaScriptStringEncode(message)));
         }
 
         public static void Alert_Success(string message, string formName)
         {
-            ExecuteScript(string.Format("top.showTipsMsg('{0}',0,2500,1);top.OpenClose('{1}');", message, formName));
+            ExecuteScript(string.Format("top.showTipsMsg('{0}',0,2500,1);top.OpenClose('{1}');", HttpUtility.JavaScriptStringEncode(message), formName));
         }
 
         public static void Alert_SuccessForCheckRecord(string message, string formName)
         {
-            ExecuteScript(string.Format("top.showTipsMsg('{0}',0,2500,1);top.art.dialog.reload('{1}', '/MBusiness/SysCheckRecord/CheckRecordForm.aspx');", message, formName));
+            ExecuteScript(string.Format("top.showTipsMsg('{0}',0,2500,1);top.art.dialog.reload('{1}', '/MBusiness/SysCheckRecord/CheckRecordForm.aspx');", HttpUtility.JavaScriptStringEncode(message), formName));
         }
 
         /// <summary>
@@ -37,13 +37,13 @@ namespace Common.SysPage
         /// <param name="message">消息内容</param>
         public static void Alert_Error(string message)
         {
-            ExecuteScript(string.Format("top.showTipsMsg('{0}',1,5000);", message));
+            ExecuteScript(string.Format("top.showTipsMsg('{0}',1,5000);", HttpUtility.JavaScriptStringEncode(message)));
 
         }
 
         public static void Alert_Error(Control control, string message)
         {
-            string jsstr = string.Format("top.showTipsMsg('{0}',1,5000);;", message);
+            string jsstr = string.Format("top.showTipsMsg('{0}',1,5000);;", HttpUtility.JavaScriptStringEncode(message));
             ScriptManager.RegisterClientScriptBlock(control, typeof(UpdatePanel), "msgbox", jsstr, true);
         }
 
