@@ -99,7 +99,7 @@ namespace Tests
             DataRow call = dal.QueryForCallPatient(u + "Θ东" + u).Rows[0];
             Assert.Equal("5-月", call["age"]);
             string id = call["pID"].ToString();
-            Assert.Equal(id, dal.QueryForValidate(u).ToString());
+            Assert.Equal(2, dal.QueryForValidate(u));
 
             Hashtable edit = Patient(u, "西" + u, "1", birth);
             Assert.Equal(100, dal.Submit(edit, id));
@@ -109,6 +109,8 @@ namespace Tests
 
             Assert.Equal(1, dal.Delete(id));
             Assert.Empty(dal.QueryForPatient(id).Rows);
+            Assert.Equal(200, dal.Submit(new Hashtable { { "pName", u }, { "pAddress", "北" + u } }, ""));
+            Assert.Equal("", dal.Query(u).Select("pAddress='北" + u + "'")[0]["age"]);
         }
     }
 
@@ -130,6 +132,7 @@ namespace Tests
             DataTable paged = dal.Query("KS" + u.ToUpper(), 10, 1, out rowCount);
             Assert.Equal(1, rowCount);
             Assert.Equal(cough, paged.Rows[0]["dDiagnosis"]);
+            Assert.Empty(dal.Query("{" + u, 10, 1, out rowCount).Rows);
 
             Assert.Equal(cold, dal.QueryDiagnosis(u).Rows[0]["dDiagnosis"]);
             for (int i = 0; i < 2; i++)

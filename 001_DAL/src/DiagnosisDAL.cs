@@ -31,8 +31,7 @@ namespace DAL
         {
             string strWhere = string.Empty;
             strWhere += CommonHelper.GetLikeString("dDiagnosis", diagnosis);
-            strWhere += " or dSimpleCode like '%{0}%'";
-            strWhere = string.Format(strWhere, SqlText(diagnosis));
+            strWhere += string.Format(" or dSimpleCode like '%{0}%'", SqlText(diagnosis));
             return SqlServerHelperExpand.QueryForAsc("*", "tb_Diagnosis", "", strWhere, "dID", pageSize, pageIndex, out rowCount);
         }
 
@@ -93,8 +92,7 @@ namespace DAL
             querySql = string.Format(querySql, SqlText(ht["dDiagnosis"]));
             if (!string.IsNullOrEmpty(key))//编辑时使用
             {
-                querySql += " and dID<>'{0}'";
-                querySql = string.Format(querySql, SqlText(key));
+                querySql += string.Format(" and dID<>'{0}'", SqlText(key));
             }
             return SqlServerHelperExpand.GetOnlyValue<int>(querySql) > 0;
         }

@@ -88,8 +88,7 @@ namespace DAL
             querySql = string.Format(querySql, SqlText(ht["pName"]), SqlText(ht["pAddress"]));
             if (!string.IsNullOrEmpty(key))//编辑时使用
             {
-                querySql += " and pID<>'{0}'";
-                querySql = string.Format(querySql, SqlText(key));
+                querySql += string.Format(" and pID<>'{0}'", SqlText(key));
             }
             return SqlServerHelperExpand.GetOnlyValue<int>(querySql) > 0;
         }
@@ -111,7 +110,7 @@ namespace DAL
             {
                 foreach (DataRow dr in dt.Rows)
                 {
-                    string birthday = Convert.ToDateTime(dr["age"]).ToString("yyyy-MM-dd");
+                    string birthday = dr["age"] == DBNull.Value ? "" : Convert.ToDateTime(dr["age"]).ToString("yyyy-MM-dd");
                     dr["age"] = AgeHelper.getAge(birthday);
                 }
             }
@@ -135,7 +134,7 @@ namespace DAL
 
         public int QueryForValidate(string name)
         {
-            string querySql = " select * from tb_Patient where pName='{0}' ";
+            string querySql = " select count(*) from tb_Patient where pName='{0}' ";
             querySql = string.Format(querySql, SqlText(name));
             return SqlServerHelperExpand.GetOnlyValue<int>(querySql);
         }

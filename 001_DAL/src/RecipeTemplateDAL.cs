@@ -112,8 +112,7 @@ namespace DAL
             // row itself is excluded so keeping its own name is not a duplicate.
             if (!string.IsNullOrEmpty(key))
             {
-                sql += " and rID<>'{0}'";
-                sql = string.Format(sql, SqlValue(key));
+                sql += string.Format(" and rID<>'{0}'", SqlValue(key));
             }
             // True means the name is already taken.
             return SqlServerHelperExpand.GetOnlyValue<int>(sql) > 0;

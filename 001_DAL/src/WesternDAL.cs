@@ -294,7 +294,18 @@ where tb_WesternList.wNum='{0}' ";
             }
 
             
-            int result = SqlServerHelper.ExecuteNonQuery(sqlDict);
+            int result;
+            try
+            {
+                result = SqlServerHelper.ExecuteNonQuery(sqlDict);
+            }
+            catch
+            {
+                //保存失败，药品列表已回滚：把先加回的库存再减掉
+                if (!string.IsNullOrEmpty(key))
+                    SqlServerHelper.ExecuteProcHaveReturn("pro_InventoryForRecipe", new SqlParameter("@type", "减少"), new SqlParameter("@num", ht["wNum"]));
+                throw;
+            }
             if (result > 0)
             {
                 //修改库存
