@@ -100,7 +100,6 @@ namespace Common.SysPage
                 Control _ctr = page.FindControl(_key);
                 if (_ctr != null)
                 {
-                    _ctr = page.FindControl(_key);
                     if (_ctr is HtmlInputText)//文本框
                     {
                         HtmlInputText _v = (HtmlInputText)_ctr;
@@ -169,7 +168,6 @@ namespace Common.SysPage
                 Control _ctr = page.FindControl(_key);
                 if (_ctr != null)
                 {
-                    _ctr = page.FindControl(_key);
                     if (_ctr is HtmlInputText)//文本框
                     {
                         HtmlInputText _v = (HtmlInputText)_ctr;
@@ -226,7 +224,6 @@ namespace Common.SysPage
             {
                 return;
             }
-            int _count = ht.Keys.Count;
             object _v = null;
             // The foreach casts each key to string, so a non-string key in ht throws
             // InvalidCastException.
