@@ -89,16 +89,16 @@ namespace DAL
                 string[] arr = details.Split(CommonHelper.DataSplitChar[1]);
                 foreach (string s in arr)
                 {
-                    string[] end_s = s.Split(CommonHelper.DataSplitChar[0]);
+                    string[] cells = s.Split(CommonHelper.DataSplitChar[0]);
                     Hashtable htDetails = new Hashtable();
                     htDetails.Add("lNum", ht["lNum"]);
-                    htDetails.Add("llCode", end_s[0]);
-                    htDetails.Add("llBatch", end_s[1]);
-                    htDetails.Add("llValid", end_s[2]);
-                    htDetails.Add("llPurchasePrice", end_s[3]);
-                    htDetails.Add("llPrice", end_s[4]);
-                    htDetails.Add("llAmount", drugDAL.CalculateAmountToInt(end_s[0], end_s[5]));
-                    htDetails.Add("llRemark", end_s[6]);
+                    htDetails.Add("llCode", cells[0]);
+                    htDetails.Add("llBatch", cells[1]);
+                    htDetails.Add("llValid", cells[2]);
+                    htDetails.Add("llPurchasePrice", cells[3]);
+                    htDetails.Add("llPrice", cells[4]);
+                    htDetails.Add("llAmount", drugDAL.CalculateAmountToInt(cells[0], cells[5]));
+                    htDetails.Add("llRemark", cells[6]);
                     dic.Add(InsertSql("tb_LossList", htDetails), SqlServerHelperExpand.GetParameter(htDetails));
                 }
             }
