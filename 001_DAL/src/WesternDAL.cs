@@ -254,7 +254,7 @@ where tb_WesternList.wNum='{0}' ";
 
             }
 
-            //先减库存再删除处方药品
+            //先加回库存再删除处方药品
             if (!string.IsNullOrEmpty(key))
             {
                 SqlServerHelper.ExecuteProcHaveReturn("pro_InventoryForRecipe", new SqlParameter("@type", "增加"), new SqlParameter("@num", ht["wNum"]));            
